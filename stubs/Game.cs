@@ -343,6 +343,7 @@ namespace SuperFantasyKingdom
             Add("LuckyCoin", "Lucky Coin");
             Add("OldLantern", "Old Lantern");
             Add("StoneIdol", "Stone Idol");
+            Add("SilverBell", "Silver Bell");
             Add("SoldierBanner", "Soldier Banner", r => r.relatedUnit = "Soldier");
             Add("ArcherQuiver", "Archer Quiver", r => r.relatedUnit = "Archer");
             Add("DragonEgg", "Dragon Egg");

@@ -52,8 +52,8 @@ namespace UnityEngine.InputSystem
         /// <summary>The display string is the control's name from the binding path.</summary>
         public string GetBindingDisplayString(int bindingIndex)
             => bindingList[bindingIndex].effectivePath.Split('/').Last();
-        /// <summary>A press is performed in the next frame and held through it.</summary>
-        public void Perform() { performedFrame = heldUntilFrame = Time.frameCount + 1; }
+        /// <summary>A short press: held in this frame, performed in the next.</summary>
+        public void Perform() { heldUntilFrame = Time.frameCount; performedFrame = Time.frameCount + 1; }
         public bool WasPerformedThisFrame() => performedFrame == Time.frameCount;
         public bool IsPressed() => Time.frameCount <= heldUntilFrame;
     }
