@@ -22,8 +22,8 @@ namespace UnityEngine.InputSystem
 
     public struct InputBinding
     {
-        public string path, overridePath, groups;
-        public string effectivePath => overridePath ?? path;
+        public string path, groups;
+        public string effectivePath => path;
         public static InputBinding MaskByGroup(string group) => new InputBinding { groups = group };
         /// <summary>A mask matches a binding that lists one of the mask's groups.</summary>
         public bool Matches(InputBinding binding)

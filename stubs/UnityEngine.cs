@@ -91,7 +91,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 
@@ -191,7 +190,7 @@ namespace UnityEngine
     {
         internal List<Transform> children = new List<Transform>();
         private Transform up;
-        public Transform parent { get => up; set => SetParent(value, true); }
+        public Transform parent => up;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 right => Vector3.right;
 
@@ -358,10 +357,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
-            => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { name = texture.name };
     }
 
     public class Material : Object { }
