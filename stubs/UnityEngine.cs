@@ -38,8 +38,7 @@ namespace UnityEngine
             var source = original as GameObject ?? ((Component)(Object)original).gameObject;
             var copy = Copy(source, parent);
             copy.name = source.name + "(Clone)";
-            foreach (var behaviour in copy.transform.Subtree().SelectMany(t => t.gameObject.components).OfType<MonoBehaviour>())
-                behaviour.Send("Awake");
+            foreach (var behaviour in copy.Behaviours()) behaviour.Send("Awake");
             if (original is GameObject) return (T)(Object)copy;
             return (T)(Object)copy.components[source.components.IndexOf((Component)(Object)original)];
         }
@@ -102,7 +101,7 @@ namespace UnityEngine
             foreach (var b in before.Where(b => !b.isActiveAndEnabled)) b.Send("OnDisable");
             foreach (var b in Behaviours().Where(b => b.isActiveAndEnabled && !before.Contains(b))) b.Send("OnEnable");
         }
-        private List<MonoBehaviour> Behaviours()
+        internal List<MonoBehaviour> Behaviours()
             => transform.Subtree().SelectMany(t => t.gameObject.components).OfType<MonoBehaviour>().ToList();
 
         public T GetComponent<T>()
