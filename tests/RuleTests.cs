@@ -23,6 +23,7 @@ namespace HoldTheLine.Tests
             Assert.True(CoinTerms.Quote(65534, out _, out total));
             Assert.Equal(2147450879, total);
             Assert.False(CoinTerms.Quote(65535, out _, out _));
+            Assert.False(CoinTerms.Quote(int.MaxValue, out _, out _));
         }
 
         [Fact]
