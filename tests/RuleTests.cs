@@ -9,7 +9,7 @@ using Xunit;
 
 namespace HoldTheLine.Tests
 {
-    /// <summary>The rules the jobs rest on: terms, the wager's states, prizes, the save record and the wall hook.</summary>
+    /// <summary>The rules the features rest on: terms, the wager's states, prizes, the save record and the wall hook.</summary>
     public class RuleTests
     {
         private static Wager Offered(string run = "r1", int day = 1) => Wager.Open(null, run, day);

@@ -13,8 +13,8 @@ using Xunit;
 
 namespace HoldTheLine.Tests
 {
-    /// <summary>Each job run from the start, as the example runs it.</summary>
-    public class JobTests
+    /// <summary>Each feature played from the start, as the example plays it.</summary>
+    public class PlayTests
     {
         private readonly StringWriter log = new StringWriter();
         private readonly string saves = Path.Combine(Path.GetTempPath(), "hold-the-line-tests", Guid.NewGuid().ToString("N"));
