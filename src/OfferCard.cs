@@ -159,7 +159,7 @@ internal sealed class OfferCard
 
         priceText = Label(accept.transform, "", 369f, 60f, 26f);
         coinRequirement = Requirement(accept.transform, 391f, 23f);
-        Label(relic.transform, $"Stake {20} coins", 308f, 46f, 29f);
+        Label(relic.transform, $"Stake {Wager.RelicCost} coins", 308f, 46f, 29f);
         Label(relic.transform, "Choose 1 of 3 relics", 352f, 30f, 26f);
         relicRequirement = Requirement(relic.transform, 387f, 39f);
         UpdateTerms(ResourceManager.Instance.GetCoins());
@@ -382,7 +382,7 @@ internal sealed class OfferCard
         label.font = body.font;
         label.fontSharedMaterial = body.fontSharedMaterial;
         label.fontSize = size;
-        label.color = new Color32(255, 245, 220, 255);
+        label.color = OfferHeading;
         label.raycastTarget = false;
         label.text = value;
         label.alignment = TextAlignmentOptions.Center;
@@ -500,7 +500,7 @@ internal sealed class OfferCard
         // payout shows as "Coin pouch is full".
         accept.interactable = coins >= amount
             && coins + (long)profit <= int.MaxValue;
-        relic.interactable = hasThree && coins >= 20;
+        relic.interactable = hasThree && coins >= Wager.RelicCost;
         var floating = priceText.rectTransform.anchoredPosition;
         // When the card cannot be taken, the price moves up 16 units to make room for the
         // requirement line below it.
@@ -508,11 +508,11 @@ internal sealed class OfferCard
         priceText.rectTransform.anchoredPosition = floating;
         coinRequirement.text = coins < amount ? NeedCoins(amount - coins)
             : accept.interactable ? "" : "Coin pouch is full";
-        var need20 = coins < 20 ? NeedCoins(20 - coins) : "";
+        var relicShortfall = coins < Wager.RelicCost ? NeedCoins(Wager.RelicCost - coins) : "";
         // Both reasons can show at once, one per line.
-        relicRequirement.text = hasThree ? need20
-            : need20.Length == 0 ? "Need 3 eligible relics"
-            : need20 + "\nNeed 3 eligible relics";
+        relicRequirement.text = hasThree ? relicShortfall
+            : relicShortfall.Length == 0 ? "Need 3 eligible relics"
+            : relicShortfall + "\nNeed 3 eligible relics";
         lower.interactable = profit > 1;
         higher.interactable = CoinTerms.Quote(profit + 1, out var next, out _)
             && next <= coins && coins + (long)profit + 1L <= int.MaxValue;
@@ -531,7 +531,7 @@ internal sealed class OfferCard
     {
         // The relic wager has a fixed stake of 20. For coin wagers the quote replaces it, and a
         // pouch check replaces the relic requirement.
-        var amount = 20;
+        var amount = Wager.RelicCost;
         var requirement = hasThree ? "" : "Need 3 eligible relics";
         if (selectedProfit != 0)
         {
