@@ -132,9 +132,9 @@ internal sealed class OfferCard
             () => OpenConfirmation(0));
         stakeLabel = Label(accept.transform, StakeInCoins, 282f, 27f, 25f);
 
-        var amount = Resources.Load<GameObject>("UI/OverlayElementWorker");
         stakeControls = UnityEngine.Object.Instantiate(
-            amount.transform.Find("Amount"), accept.transform, false)
+            Resources.Load<GameObject>("UI/OverlayElementWorker").transform.Find("Amount"),
+            accept.transform, false)
             .GetComponent<RectTransform>();
         stakeControls.name = "Stake";
         Place(stakeControls, 0f, 314f, 94f, 32f);
@@ -491,8 +491,8 @@ internal sealed class OfferCard
         // Lowers a profit the purse can no longer cover, stopping at 1. At 1 the card is shown but
         // disabled.
         while (profit > 1
-            && CoinTerms.Quote(profit, out var replacement, out _)
-            && replacement > coins) profit--;
+            && CoinTerms.Quote(profit, out var stake, out _)
+            && stake > coins) profit--;
         CoinTerms.Quote(profit, out var amount, out var payout);
         stakeCount.text = amount.ToString();
         priceText.text = $"Total Return {payout}\nNet Profit +{profit}";
@@ -588,14 +588,12 @@ internal sealed class OfferCard
     {
         if (view == null || !view.gameObject.activeInHierarchy) return;
         FitChooser();
-        var input = Input;
-        if (release && input?.submit?.action.IsPressed() != true)
+        if (release && Input?.submit?.action.IsPressed() != true)
             release = false;
-        var pad = GamepadManager.Instance;
         var coins = ResourceManager.Instance.GetCoins();
         if (lastCoins != coins) UpdateTerms(coins);
         if (confirmationProfit.HasValue || PauseMenuManger.Instance.InMenu())
             return;
-        UpdateShortcuts(pad);
+        UpdateShortcuts(GamepadManager.Instance);
     }
 }

@@ -411,8 +411,8 @@ namespace HoldTheLine
             // Localization is paused so it does not overwrite the custom button text; the returned
             // delegate re-enables it.
             if (wasLocalized) localize.enabled = false;
-            var cancelObject = merchant.SetCancel(finalNight ? "Finish Run" : "Claim Later", null, false);
-            var cancel = cancelObject.GetComponent<Button>();
+            var cancel = merchant.SetCancel(finalNight ? "Finish Run" : "Claim Later", null, false)
+                .GetComponent<Button>();
             Action restoreFooter = ChooserFooter.Fit(cancel, cancelText);
             var previousNavigation = cancel.navigation;
             if (buttons.Count > 0)

@@ -11,6 +11,6 @@ namespace HoldTheLine
     /// </summary>
     internal sealed class StakeCounter : MonoBehaviour, IPointerClickHandler
     {
-        public void OnPointerClick(PointerEventData i) { }
+        public void OnPointerClick(PointerEventData eventData) { }
     }
 }

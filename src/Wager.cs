@@ -85,7 +85,7 @@ namespace HoldTheLine {
             // The stake is the triangular number of the profit. For example, a profit of 3 costs 6
             // and pays back 9. The long math and the check on stake plus profit keep the total
             // within int range.
-            var exact = (long)profit * (profit + 1L) / 2;
+            var exact = profit * (profit + 1L) / 2;
             if (exact + profit > int.MaxValue) return false;
             stake = (int)exact;
             total = stake + profit;
