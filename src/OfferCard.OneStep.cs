@@ -68,15 +68,15 @@ internal sealed class OfferCard {
         // released, so the press that opened the dialog cannot pick a card.
         release = Input?.submit?.action.IsPressed() ?? false;
         body = view.transform.Find("Message").GetComponent<TextMeshProUGUI>();
-        // 36 * 16 = 576 units, the same width given to the heading.
-        body.GetComponent<LayoutElement>().preferredWidth = 36f * 16f;
-        body.rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, 36f * 16f);
+        // 576 units, the same width given to the heading.
+        body.GetComponent<LayoutElement>().preferredWidth = 576f;
+        body.rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, 576f);
         body.enableWordWrapping = true;
         VerticalLayoutGroup layout = view.GetComponent<VerticalLayoutGroup>();
         layout.childAlignment = TextAnchor.UpperCenter;
         layout.spacing = 7f;
 
-        Heading(36f * 16f);
+        Heading(576f);
 
         view.SetMessage(string.Format(
             "Keep the Castle Wall unharmed through Night {0}.\nAny damage costs your stake, even if repaired.",
@@ -134,15 +134,14 @@ internal sealed class OfferCard {
 
     private void FitDialog() {
         float scale = SettingsManager.Instance.GetUIScaling();
-        Vector2 availableSize = new(Screen.width, Screen.height);
-        Vector2 viewport = availableSize / scale;
+        Vector2 viewport = new Vector2(Screen.width, Screen.height) / scale;
         // Refresh calls this every frame, so the layout is only redone when the viewport size
         // changes.
         if (viewport == this.viewport) { return; }
         this.viewport = viewport;
         // Shrinks the dialog to fit 656 by 756 units, never enlarging it; e.g. a 1280x720 viewport
         // gives min(1, 1.95, 0.952) = 0.952.
-        float fit = Mathf.Min(1f, viewport.x / 41f / 16f,
+        float fit = Mathf.Min(1f, viewport.x / 656f,
                               viewport.y / 756f);
         RectTransform rect = (RectTransform)view.transform;
         rect.localScale = Vector3.one * fit;
@@ -228,7 +227,7 @@ internal sealed class OfferCard {
         image.transform.SetParent(card.transform, false);
         image.sprite = artwork;
         image.raycastTarget = false;
-        Place(image.rectTransform, 0f, 114f, 33f * 8f, 53f * 4f);
+        Place(image.rectTransform, 0f, 114f, 264f, 212f);
 
         TextMeshProUGUI label = Label(card.transform, title, 243f,
                                       42f, 34f);
@@ -278,7 +277,7 @@ internal sealed class OfferCard {
     private Button Arrow(RectTransform amount, string name, int step) {
         Button arrow = amount.Find(name).GetComponent<Button>();
         // Arrows sit 66 units left or right of the counter centre.
-        Place((RectTransform)arrow.transform, (float)step * 66f, Gap, 26f, 32f);
+        Place((RectTransform)arrow.transform, step * 66f, 16f, 26f, 32f);
         // A fresh event drops any listeners the copied prefab carried.
         arrow.onClick = new Button.ButtonClickedEvent();
         arrow.onClick.AddListener(() => Invoke(() => Adjust(step)));
@@ -294,7 +293,7 @@ internal sealed class OfferCard {
         int next = profit + delta;
         // Ignores the step if no quote exists for the new profit or its stake exceeds the known
         // coins.
-        if (!CoinTerms.Quote(next, out int prior, out int _) || prior > lastCoins) { return; }
+        if (!CoinTerms.Quote(next, out int cost, out int _) || cost > lastCoins) { return; }
 
         profit = next;
         UpdateTerms(lastCoins);
@@ -302,9 +301,9 @@ internal sealed class OfferCard {
         // so a gamepad does not get stuck on a dead button.
         if (EventSystem.current?.currentSelectedGameObject?.GetComponent<Button>()
                 ?.interactable == false) {
-            Button next2 = delta > 0 ? lower : higher;
+            Button replacement = delta > 0 ? lower : higher;
             EventSystem.current.SetSelectedGameObject(
-                next2.interactable ? next2.gameObject : accept.gameObject);
+                replacement.interactable ? replacement.gameObject : accept.gameObject);
         }
     }
 
@@ -312,8 +311,8 @@ internal sealed class OfferCard {
         lastCoins = coins;
         // Lowers the profit until its stake is affordable, but never below 1; if even that is
         // unaffordable, the card stays disabled.
-        while (profit > 1 && CoinTerms.Quote(profit, out int priorCost, out int _) &&
-               priorCost > coins) {
+        while (profit > 1 && CoinTerms.Quote(profit, out int cost, out int _) &&
+               cost > coins) {
             profit--;
         }
 
