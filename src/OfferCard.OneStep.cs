@@ -35,7 +35,7 @@ internal sealed class OfferCard {
     private readonly UIOverlayMessage view;
     private readonly Vector2 center;
     private Vector2 viewport;
-    private readonly Button accept;
+    private readonly Button coin;
     private readonly Button pass;
     private readonly Button relic;
     private readonly Button lower;
@@ -92,17 +92,17 @@ internal sealed class OfferCard {
         layoutGroup.childForceExpandWidth = layoutGroup.childForceExpandHeight = false;
 
         GameObject row = Row("Wager cards", Gap);
-        accept = Choice(row, "Coin Wager", Treasury.Value, BronzeFrame.Value,
+        coin = Choice(row, "Coin Wager", Treasury.Value, BronzeFrame.Value,
                         () => stake(profit));
         relic = Choice(row, "Relic Wager", Reliquary.Value, SilverFrame.Value,
                        stakeRelic);
-        Label(accept.transform, "Stake in coins", 282f,
+        Label(coin.transform, "Stake in coins", 282f,
               27f, 25f);
         RectTransform amount = (RectTransform)
             UnityEngine.Object.Instantiate(
                 Resources.Load<GameObject>("UI/OverlayElementWorker").transform.Find(
                     "Amount"),
-                accept.transform, false);
+                coin.transform, false);
         amount.name = "Stake";
         Place(amount, 0f, 314f, 94f, 32f);
         lower = Arrow(amount, "Less", -1);
@@ -120,7 +120,7 @@ internal sealed class OfferCard {
         stakeCount.resizeTextForBestFit = true;
         stakeCount.resizeTextMinSize = 11;
         stakeCount.resizeTextMaxSize = 24;
-        priceText = Label(accept.transform, "", 369f, 60f, 26f);
+        priceText = Label(coin.transform, "", 369f, 60f, 26f);
         Label(relic.transform, "Stake 20 coins", 308f, 46f,
               29f);
         relicText = Label(relic.transform, "", 369f,
@@ -303,7 +303,7 @@ internal sealed class OfferCard {
                 ?.interactable == false) {
             Button replacement = delta > 0 ? lower : higher;
             EventSystem.current.SetSelectedGameObject(
-                replacement.interactable ? replacement.gameObject : accept.gameObject);
+                replacement.interactable ? replacement.gameObject : coin.gameObject);
         }
     }
 
@@ -327,21 +327,21 @@ internal sealed class OfferCard {
                 ? $"Choose 1 of 3 relics\nNeed {20 - coins} more coins"
                 : "Choose 1 of 3 relics";
         // Also blocks a win whose payout would push the coin count past int.MaxValue.
-        accept.interactable = coins >= stake && (long)coins + profit <= int.MaxValue;
+        coin.interactable = coins >= stake && (long)coins + profit <= int.MaxValue;
         relic.interactable = hasThree && coins >= 20;
         lower.interactable = profit > 1;
         higher.interactable = CoinTerms.Quote(profit + 1, out int nextCost, out int _) &&
                               nextCost <= coins && (long)coins + profit + 1 <= int.MaxValue;
         // Explicit navigation always points at an enabled button, falling back to Pass when a
         // target is disabled.
-        Button coinTarget = accept.interactable ? accept : pass;
+        Button coinTarget = coin.interactable ? coin : pass;
         Button relicTarget = relic.interactable ? relic : pass;
         Button adjustTarget = higher.interactable ? higher :
                               lower.interactable ? lower : coinTarget;
         Navigate(pass, coinTarget, relicTarget == pass ? coinTarget : relicTarget,
                  coinTarget, relicTarget);
-        Navigate(accept, pass, relicTarget, pass,
-                 adjustTarget == accept ? pass : adjustTarget);
+        Navigate(coin, pass, relicTarget, pass,
+                 adjustTarget == coin ? pass : adjustTarget);
         Navigate(relic, coinTarget, pass, pass, pass);
         Navigate(lower, coinTarget, higher.interactable ? higher : relicTarget, coinTarget, pass);
         Navigate(higher, lower.interactable ? lower : coinTarget, relicTarget,

@@ -33,7 +33,7 @@ internal sealed class OfferCard
     private readonly UIOverlayMessage view;
     private readonly Vector2 center;
     private Vector2 viewport;
-    private readonly Button accept, pass, relic, lower, higher, confirm;
+    private readonly Button coin, pass, relic, lower, higher, confirm;
     private readonly GameObject choices;
     private readonly ChooserNavigation navigation;
     private readonly ChoiceEdge lowerEdge, higherEdge;
@@ -124,17 +124,17 @@ internal sealed class OfferCard
         footer.spacing = Gap;
 
         choices = Row("Wager cards", Gap);
-        accept = Choice(choices, "Coin Wager",
+        coin = Choice(choices, "Coin Wager",
             Treasury.Value, BronzeFrame.Value,
             () => OpenConfirmation(profit));
         relic = Choice(choices, "Relic Wager",
             Reliquary.Value, SilverFrame.Value,
             () => OpenConfirmation(0));
-        stakeLabel = Label(accept.transform, StakeInCoins, 282f, 27f, 25f);
+        stakeLabel = Label(coin.transform, StakeInCoins, 282f, 27f, 25f);
 
         stakeControls = UnityEngine.Object.Instantiate(
             Resources.Load<GameObject>("UI/OverlayElementWorker").transform.Find("Amount"),
-            accept.transform, false)
+            coin.transform, false)
             .GetComponent<RectTransform>();
         stakeControls.name = "Stake";
         Place(stakeControls, 0f, 314f, 94f, 32f);
@@ -157,8 +157,8 @@ internal sealed class OfferCard
         stakeCount.resizeTextMinSize = 11;
         stakeCount.resizeTextMaxSize = 24;
 
-        priceText = Label(accept.transform, "", 369f, 60f, 26f);
-        coinRequirement = Requirement(accept.transform, 391f, 23f);
+        priceText = Label(coin.transform, "", 369f, 60f, 26f);
+        coinRequirement = Requirement(coin.transform, 391f, 23f);
         Label(relic.transform, $"Stake {Wager.RelicCost} coins", 308f, 46f, 29f);
         Label(relic.transform, "Choose 1 of 3 relics", 352f, 30f, 26f);
         relicRequirement = Requirement(relic.transform, 387f, 39f);
@@ -211,9 +211,9 @@ internal sealed class OfferCard
         heading.text = "Review Wager";
         backLabel.text = "Back";
         SetReviewFooter(pass, backLabel, true);
-        accept.gameObject.SetActive(selectedProfit != 0);
+        coin.gameObject.SetActive(selectedProfit != 0);
         relic.gameObject.SetActive(selectedProfit == 0);
-        var chosen = selectedProfit == 0 ? relic : accept;
+        var chosen = selectedProfit == 0 ? relic : coin;
         chosen.enabled = false;
         chosen.targetGraphic.raycastTarget = false;
         chosen.GetComponent<ChoiceEdge>().enabled = false;
@@ -229,7 +229,7 @@ internal sealed class OfferCard
     private void BackToOffer()
     {
         // Read before clearing, since profit 0 selects the relic card.
-        var chosen = confirmationProfit == 0 ? relic : accept;
+        var chosen = confirmationProfit == 0 ? relic : coin;
         confirmationProfit = null;
         backFrame = Time.frameCount;
         GuardNextInput();
@@ -240,7 +240,7 @@ internal sealed class OfferCard
         chosen.enabled = true;
         chosen.targetGraphic.raycastTarget = true;
         chosen.GetComponent<ChoiceEdge>().enabled = true;
-        accept.gameObject.SetActive(true);
+        coin.gameObject.SetActive(true);
         relic.gameObject.SetActive(true);
         // Undoes the move made on opening the review, putting the message back above the cards.
         body.transform.SetSiblingIndex(choices.transform.GetSiblingIndex());
@@ -477,7 +477,7 @@ internal sealed class OfferCard
         {
             var replacement = delta > 0 ? lower : higher;
             EventSystem.current.SetSelectedGameObject(
-                replacement.interactable ? replacement.gameObject : accept.gameObject);
+                replacement.interactable ? replacement.gameObject : coin.gameObject);
         }
     }
     private void UpdateTerms(int coins)
@@ -498,16 +498,16 @@ internal sealed class OfferCard
         priceText.text = $"Total Return {payout}\nNet Profit +{profit}";
         // The sum is done in long so that coins plus profit cannot wrap past int.MaxValue. Such a
         // payout shows as "Coin pouch is full".
-        accept.interactable = coins >= amount
+        coin.interactable = coins >= amount
             && coins + (long)profit <= int.MaxValue;
         relic.interactable = hasThree && coins >= Wager.RelicCost;
         var floating = priceText.rectTransform.anchoredPosition;
         // When the card cannot be taken, the price moves up 16 units to make room for the
         // requirement line below it.
-        floating.y = accept.interactable ? -369f : -353f;
+        floating.y = coin.interactable ? -369f : -353f;
         priceText.rectTransform.anchoredPosition = floating;
         coinRequirement.text = coins < amount ? NeedCoins(amount - coins)
-            : accept.interactable ? "" : "Coin pouch is full";
+            : coin.interactable ? "" : "Coin pouch is full";
         var relicShortfall = coins < Wager.RelicCost ? NeedCoins(Wager.RelicCost - coins) : "";
         // Both reasons can show at once, one per line.
         relicRequirement.text = hasThree ? relicShortfall
@@ -518,14 +518,14 @@ internal sealed class OfferCard
             && next <= coins && coins + (long)profit + 1L <= int.MaxValue;
         // Navigation is explicit. Each target that is disabled is swapped for an enabled fallback,
         // most often Pass, so gamepad focus never lands on a dead button.
-        var take = accept.interactable ? accept : pass;
+        var coinTarget = coin.interactable ? coin : pass;
         var relicTarget = relic.interactable ? relic : pass;
-        var editor = higher.interactable ? higher : lower.interactable ? lower : take;
-        Navigate(pass, take, relicTarget == pass ? take : relicTarget, take, relicTarget);
-        Navigate(accept, pass, relicTarget, pass, editor == accept ? pass : editor);
-        Navigate(relic, take, pass, pass, pass);
-        Navigate(lower, take, higher.interactable ? higher : relicTarget, take, pass);
-        Navigate(higher, lower.interactable ? lower : take, relicTarget, take, pass);
+        var adjustTarget = higher.interactable ? higher : lower.interactable ? lower : coinTarget;
+        Navigate(pass, coinTarget, relicTarget == pass ? coinTarget : relicTarget, coinTarget, relicTarget);
+        Navigate(coin, pass, relicTarget, pass, adjustTarget == coin ? pass : adjustTarget);
+        Navigate(relic, coinTarget, pass, pass, pass);
+        Navigate(lower, coinTarget, higher.interactable ? higher : relicTarget, coinTarget, pass);
+        Navigate(higher, lower.interactable ? lower : coinTarget, relicTarget, coinTarget, pass);
     }
     private void UpdateConfirmation(int selectedProfit, int coins)
     {
