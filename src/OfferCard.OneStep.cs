@@ -323,12 +323,12 @@ internal sealed class OfferCard {
         // coins".
         relicText.text = !hasThree
             ? "Fewer than 3 eligible relics"
-            : coins < 20
-                ? $"Choose 1 of 3 relics\nNeed {20 - coins} more coins"
+            : coins < Wager.RelicCost
+                ? $"Choose 1 of 3 relics\nNeed {Wager.RelicCost - coins} more coins"
                 : "Choose 1 of 3 relics";
         // Also blocks a win whose payout would push the coin count past int.MaxValue.
         coin.interactable = coins >= stake && (long)coins + profit <= int.MaxValue;
-        relic.interactable = hasThree && coins >= 20;
+        relic.interactable = hasThree && coins >= Wager.RelicCost;
         lower.interactable = profit > 1;
         higher.interactable = CoinTerms.Quote(profit + 1, out int nextCost, out int _) &&
                               nextCost <= coins && (long)coins + profit + 1 <= int.MaxValue;
